@@ -48,7 +48,7 @@ namespace Version2
       p.StartInfo.UseShellExecute = false;
       p.StartInfo.RedirectStandardInput = true;
       p.StartInfo.RedirectStandardOutput = true;
-      p.StartInfo.RedirectStandardError = true;
+      p.StartInfo.RedirectStandardError = false;
       p.StartInfo.WorkingDirectory = workingDirectory;
       p.StartInfo.CreateNoWindow = false;
       p.Start();
