@@ -18,14 +18,15 @@ namespace Version2.Tests
       File.Copy(Path.Combine(Root, "src/Crumb_Protobuf/pc/Version2/bin", configuration, "net48/Version2.exe"), Path.Combine(proto, "Version2.exe"));
       File.WriteAllText(Path.Combine(proto, "person.proto"), "syntax = \"proto2\";\nmessage Person { required int32 id = 1; }\n");
       File.WriteAllText(Path.Combine(proto, "point.proto"), "syntax = \"proto2\";\nmessage Point { required sint32 x = 1; }\n");
-      var start = new ProcessStartInfo("mono", Path.Combine(proto, "Version2.exe")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+      var start = new ProcessStartInfo("mono", Path.Combine(proto, "Version2.exe")) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
       start.Environment["MONO_IOMAP"] = "all";
       start.Environment["LC_ALL"] = "C.UTF-8";
       start.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
       using var process = Process.Start(start);
+      var error = process.StandardError.ReadToEndAsync();
       var output = process.StandardOutput.ReadToEnd();
       process.WaitForExit();
-      return output;
+      return output + error.Result;
     }
 
     private static string[] Sources(string folder)
@@ -45,6 +46,20 @@ namespace Version2.Tests
       Assert.Contains("#include \"pb.h\"", File.ReadAllText(Path.Combine(psource, "point.pb.h")));
       Assert.DoesNotContain(Directory.GetFiles(psource).SelectMany(File.ReadAllLines), line => line.StartsWith("#include <"));
       Assert.Empty(Sources(Path.Combine(folder, "proto")));
+    }
+
+    [Fact]
+    public void ShowsProtocErrorAndKeepsPsourceFolderWhenProtocFails()
+    {
+      var folder = Directory.CreateTempSubdirectory().FullName;
+      File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "proto")).FullName, "broken.proto"), "syntax = \"proto2\";\nmessage Broken { required int32 id = ; }\n");
+      var psource = Directory.CreateDirectory(Path.Combine(folder, "PSource")).FullName;
+      File.WriteAllText(Path.Combine(psource, "old.pb.c"), "old");
+
+      var output = Run(folder);
+      Assert.Contains("broken.proto:2", output);
+      Assert.DoesNotContain("生成结束!", output);
+      Assert.Equal(new[] { "old.pb.c" }, Directory.GetFiles(psource).Select(Path.GetFileName));
     }
 
     [Fact]

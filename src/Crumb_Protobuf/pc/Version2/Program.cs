@@ -57,6 +57,7 @@ namespace Version2
       string output = p.StandardOutput.ReadToEnd();
       Console.WriteLine(output);
       p.WaitForExit();
+      if (p.ExitCode != 0) throw new Exception(" 李明(builder@example.com)=》  生成失败! " + cmd + " exit code " + p.ExitCode);
       p.Close();
     }
 
