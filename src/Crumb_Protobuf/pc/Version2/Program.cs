@@ -25,7 +25,7 @@ namespace Version2
         Thread.Sleep(100);
         var allDirectorys = directory.GetDirectories().Where(p => p.Name.ToLower().StartsWith("psource"));
         var targetDirectory = allDirectorys.Select(p => p.FullName).FirstOrDefault();
-        if ((!(allDirectorys.Count() < 1)))
+        if (allDirectorys.Any())
           MoveToDirectoryFile(currentDirectory, targetDirectory);
         else
         {
