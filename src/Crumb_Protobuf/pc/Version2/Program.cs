@@ -23,9 +23,9 @@ namespace Version2
         Thread.Sleep(100);
         SourceFileChanger(currentDirectory);
         Thread.Sleep(100);
-        var allDirectorys = directory.GetDirectories().Where(p => p.Name.ToLower().StartsWith("psource"));
-        var targetDirectory = allDirectorys.Select(p => p.FullName).FirstOrDefault();
-        if (allDirectorys.Any())
+        var psourceDirectories = directory.GetDirectories().Where(p => p.Name.ToLower().StartsWith("psource"));
+        var targetDirectory = psourceDirectories.Select(p => p.FullName).FirstOrDefault();
+        if (psourceDirectories.Any())
           MoveToDirectoryFile(currentDirectory, targetDirectory);
         else
         {
