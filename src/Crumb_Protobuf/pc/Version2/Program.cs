@@ -87,9 +87,9 @@ namespace Version2
 
     private static void MoveToDirectoryFile(string _currentDirectory, string _targetDirectory)
     {
-      DirectoryInfo dirfrom = new DirectoryInfo(_targetDirectory);
+      DirectoryInfo targetDir = new DirectoryInfo(_targetDirectory);
 
-      foreach (FileInfo fileinfo in dirfrom.GetFiles())
+      foreach (FileInfo fileinfo in targetDir.GetFiles())
       {
         File.Delete(fileinfo.FullName);
       }
