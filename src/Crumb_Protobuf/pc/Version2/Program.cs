@@ -100,8 +100,7 @@ namespace Version2
       {
         if (file.FullName.ToLower().EndsWith(".h") || file.FullName.ToLower().EndsWith(".c"))
         {
-          var s = _targetDirectory + @"\" + file.Name;
-          File.Move(file.FullName, s);
+          File.Move(file.FullName, _targetDirectory + @"\" + file.Name);
           Console.WriteLine("Move " + file.FullName);
         }
       }
